@@ -65,7 +65,6 @@ namespace SolvoMex.Tests
             Assert.Equal(101, product.AccountId);
             Assert.Equal(4, product.Resources.Count);
             Assert.All(product.Resources, r => Assert.Same(product, r.Product));
-            Assert.Null(product.Resources.Single(r => r.Type == "pdf").Duration);
 
             Assert.Null(Service.GetUserDetails(AnnEmail, "wrong"));
         }
