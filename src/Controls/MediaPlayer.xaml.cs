@@ -352,8 +352,9 @@ namespace IxdaVan.Controls
 
                 // Reads the field that the ParentWindow calls above filled in.
                 MainContent = _parentWindow.Content;
-                ParentWindow.Content = PlayerPanel;
+                // The panel leaves its container first: an element can have only one parent.
                 PlayerContainer.Children.Remove(PlayerPanel);
+                ParentWindow.Content = PlayerPanel;
 
                 // In full screen the controls overlay the video in row 0 and stay hidden until the
                 // mouse moves.
