@@ -210,11 +210,15 @@ namespace IxdaVan.ViewModel
                 SolvoMexService.Instance.CurrentAccount = value.UserCredential;
 				var userLibraty = UserLibraries.FirstOrDefault(u => u.User.AccountId == value.UserCredential.AccountId);
 				OnPropertyChanged("SelectedAccount");
-				// Products is replaced only when this account has a stored library with products.
-				// Otherwise it keeps its previous contents.
+				// Products is built from this account's stored library, and is empty when it has no
+				// library or no products.
 				if (userLibraty != null && userLibraty.Products.Count > 0)
 				{
 					Products = new ObservableCollection<ProductViewModel>(userLibraty.Products.Select(p => new ProductViewModel(this, p, value.UserCredential)));
+				}
+				else
+				{
+					Products = new ObservableCollection<ProductViewModel>();
 				}
 
 				ObservableCollection<ResourceViewModel> tempList = null;
