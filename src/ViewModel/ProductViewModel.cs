@@ -146,8 +146,9 @@ namespace IxdaVan.ViewModel
       set
       {
         // Non-playable items open a dialog with their share link and leave the selection, here and
-        // on the main view model, unchanged.
-        if ( value.IsNotVideo )
+        // on the main view model, unchanged. Null clears the selection here only: the main view
+        // model ignores it.
+        if ( value != null && value.IsNotVideo )
         {
           var dlg = new NoVideoDialog( value.ShareUrl );
           dlg.ShowDialog();
