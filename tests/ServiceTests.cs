@@ -137,6 +137,13 @@ namespace SolvoMex.Tests
             Assert.All(product.Resources, r => Assert.Same(product, r.Product));
             Assert.True(product.Resources[0].IsFavorite);
             Assert.Equal("#1E7145", library.Config.DisplaySettings.PrimaryColor);
+
+            // A product without a resource list reads back with an empty one and counts no videos.
+            product.Resources = null;
+            Service.UserLibrariesSaveToFile();
+            Service.UserLibrariesLoadFromFile();
+            Assert.Empty(Library(101).Products.Single().Resources);
+            Assert.Equal(" / 0 videos", new ProductViewModel(null, new Product(), null).VideoCount);
         }
 
         [Fact]

@@ -262,12 +262,13 @@ namespace IxdaVan.Model
 
         /// <summary>
         /// Sets the back-references that are not stored: each product's user and account, and
-        /// each resource's product.
+        /// each resource's product. A product without a resource list gets an empty one.
         /// </summary>
         private static void Link(UserLibrary library)
         {
             foreach (var product in library.Products)
             {
+                product.Resources = product.Resources ?? new List<Resource>();
                 product.User = library.User;
                 product.AccountId = library.User.AccountId;
                 foreach (var resource in product.Resources)

@@ -63,10 +63,10 @@ namespace IxdaVan.ViewModel
     {
       get
       {
-        // For 12 resources this gives " / 12 videos"; the leading space and slash are part of the
-        // text.
+        // For 12 resources this gives " / 12 videos", and " / 0 videos" with no resource list; the
+        // leading space and slash are part of the text.
         return string.Format( " / {0} videos",
-          Resources.Count );
+          Resources == null ? 0 : Resources.Count );
       }
       set
       {
