@@ -258,6 +258,10 @@ namespace SolvoMex.Tests
             Assert.Equal(AnnEmail, (string)sent["email"]);
             Assert.Equal(5001, (int)sent["log"]["events"][0]["ResourceId"]);
             Assert.Equal(9, (int)sent["log"]["events"][0]["Segment"]["End"]);
+
+            // A log that can't be read counts as empty, so an event can still be added to it.
+            File.WriteAllText(Path.Combine(SolvoMexService.UserDatePath, "101.logs.xml"), "<EventLog><events>");
+            Assert.Empty(EventLogger.Singleton.LoadFromFile(101).events);
         }
 
         /// <summary>

@@ -174,7 +174,8 @@ namespace IxdaVan.ViewModel
             }
             catch (Exception ex)
             {
-                return null;
+                // A log that can't be read counts as empty, so the event being added is kept.
+                return new IxdaVan.Model.EventLog();
             }
         }
     }
