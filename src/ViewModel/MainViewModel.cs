@@ -520,6 +520,8 @@ namespace IxdaVan.ViewModel
 					Downloads.Clear();
 					Favorites.Clear();
 					Accounts.Clear();
+					// No account is left to select, so the next account added is selected.
+					_selectedAccount = null;
 				}
 				SolvoMexService.Instance.UserLibrariesSaveToFile();
 			}
