@@ -29,7 +29,7 @@ namespace IxdaVan.Controls
             DependencyProperty.Register("IsPlay", typeof(bool), typeof(View.ResourceView), new PropertyMetadata(false));
 
         public static readonly DependencyProperty PositionProperty =
-            DependencyProperty.Register("Position", typeof(TimeSpan), typeof(MediaPlayer), new PropertyMetadata(TimeSpan.MinValue));
+            DependencyProperty.Register("Position", typeof(TimeSpan), typeof(MediaPlayer), new PropertyMetadata(TimeSpan.Zero));
 
         public static readonly DependencyProperty StartSegmentProperty =
             DependencyProperty.Register("StartSegment", typeof(int), typeof(MediaPlayer), new PropertyMetadata(0));
