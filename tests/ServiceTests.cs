@@ -259,6 +259,11 @@ namespace SolvoMex.Tests
             Assert.Equal(5001, (int)sent["log"]["events"][0]["ResourceId"]);
             Assert.Equal(9, (int)sent["log"]["events"][0]["Segment"]["End"]);
 
+            // A later log of the refused account is kept beside the one still waiting.
+            WriteLog(202, 6002);
+            EventLogger.Singleton.SendData();
+            Assert.Equal(2, Directory.GetFiles(SolvoMexService.UserDatePath, "202.*.to_send").Length);
+
             // A log that can't be read counts as empty, so an event can still be added to it.
             File.WriteAllText(Path.Combine(SolvoMexService.UserDatePath, "101.logs.xml"), "<EventLog><events>");
             Assert.Empty(EventLogger.Singleton.LoadFromFile(101).events);

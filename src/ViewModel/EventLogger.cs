@@ -101,7 +101,7 @@ namespace IxdaVan.ViewModel
                     string fileName = file.Substring(SolvoMexService.UserDatePath.Length + 1);
                     string tempFile = Path.Combine(SolvoMexService.UserDatePath, "tmp." + fileName + "." + ToUnixTime(DateTime.Now)); 
                     File.Move(file, tempFile);
-                    string fileToSend = Path.Combine(SolvoMexService.UserDatePath, fileName + String.Format(".{0:MMddhhmm}.to_send", DateTime.Now));
+                    string fileToSend = Path.Combine(SolvoMexService.UserDatePath, fileName + String.Format(".{0:yyyyMMddHHmmssfffffff}.to_send", DateTime.Now));
                     File.WriteAllText(fileToSend, File.ReadAllText(tempFile));
                     File.Delete(tempFile);
                 }
