@@ -55,7 +55,7 @@ namespace IxdaVan.Controls
             var mediaPlayer = (MediaPlayer)dependencyObject;
 
             // Source changes are ignored while full screen, so the playing file stays the same
-            // until full screen is left.
+            // until full screen is left; leaving it applies the Source then bound.
             if(mediaPlayer._isFullScreen)
                 return;
 
@@ -387,6 +387,13 @@ namespace IxdaVan.Controls
                 PlayerControlGrid.Visibility = Visibility.Visible;
                 _parentWindow = null;
                 _isFullScreen = false;
+
+                // A Source that changed in full screen plays from its own Position, not the old seek.
+                if (MediaElement.Source != Source)
+                {
+                    _seekPos = null;
+                    SourcePropertyChangedCallback(this, new DependencyPropertyChangedEventArgs(SourceProperty, MediaElement.Source, Source));
+                }
 
                 // Keeps a paused video paused after the move.
                 if(!IsPlay)
