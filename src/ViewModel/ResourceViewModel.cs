@@ -474,6 +474,8 @@ namespace IxdaVan.ViewModel
       set
       {
         Resource.IsDownloaded = value;
+        // Source is resolved again on its next read: from the download, or streamed.
+        _source = null;
         OnPropertyChanged( "IsDownloaded" );
       }
     }
@@ -502,9 +504,9 @@ namespace IxdaVan.ViewModel
     {
       get
       {
-        // Resolved on first read, then cached: a downloaded resource plays from the path
-        // DecodeFile returns, otherwise from a streaming URL requested with the user's
-        // credentials.
+        // Resolved on first read, then cached until IsDownloaded is set: a downloaded resource
+        // plays from the path DecodeFile returns, otherwise from a streaming URL requested with
+        // the user's credentials.
         return _source ?? ( _source = Resource.IsDownloaded ?
           new Uri( Resource.DecodeFile() )
           : SolvoMexService.Instance.
