@@ -112,6 +112,9 @@ namespace IxdaVan.ViewModel
                     String fileName = file.Substring(SolvoMexService.UserDatePath.Length + 1);
                     int accountId = Convert.ToInt32(fileName.Split('.')[0]);
                     UserCredential UC = AccountHelper.getLoginCredential(accountId);
+                    // A deleted account's log stays unsent and does not stop the others.
+                    if (UC == null)
+                        continue;
                     
                     EventLog eventLog = LoadFromFile(accountId, file);
                     
