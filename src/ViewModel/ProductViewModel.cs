@@ -184,13 +184,13 @@ namespace IxdaVan.ViewModel
     private void SendEmail()
     {
       // Process.Start hands the URL to its default handler; any failure, including a null ShareUrl
-      // rejected by EscapeUriString, is shown in a message box.
+      // rejected by EscapeDataString, is shown in a message box.
       try
       {
         Process.Start( string.Format(
           "mailto:?subject={0}&body={1}",
-          Title,
-          Uri.EscapeUriString( ShareUrl ) ) );
+          Uri.EscapeDataString( Title ),
+          Uri.EscapeDataString( ShareUrl ) ) );
       }
       catch ( Exception e )
       {
@@ -204,7 +204,7 @@ namespace IxdaVan.ViewModel
       {
         Process.Start( string.Format(
           "https://twitter.com/intent/tweet?&url={0}",
-          Uri.EscapeUriString( ShareUrl ) ) );
+          Uri.EscapeDataString( ShareUrl ) ) );
       }
       catch ( Exception exception )
       {
@@ -218,7 +218,7 @@ namespace IxdaVan.ViewModel
       {
         Process.Start( string.Format(
           "https://www.facebook.com/sharer/sharer.php?u={0}",
-          Uri.EscapeUriString( ShareUrl ) ) );
+          Uri.EscapeDataString( ShareUrl ) ) );
       }
       catch ( Exception exception )
       {

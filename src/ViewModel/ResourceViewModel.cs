@@ -101,14 +101,14 @@ namespace IxdaVan.ViewModel
 
     private void SendEmail()
     {
-      // A null ShareUrl makes EscapeUriString throw; that and any other failure to start the
+      // A null ShareUrl makes EscapeDataString throw; that and any other failure to start the
       // handler appear in a message box.
       try
       {
         Process.Start( string.Format(
           "mailto:?subject={0}&body={1}",
-          Title,
-          Uri.EscapeUriString( ShareUrl )
+          Uri.EscapeDataString( Title ),
+          Uri.EscapeDataString( ShareUrl )
         ) );
       }
       catch ( Exception e )
@@ -123,7 +123,7 @@ namespace IxdaVan.ViewModel
       {
         Process.Start( string.Format(
           "https://twitter.com/intent/tweet?&url={0}",
-          Uri.EscapeUriString( ShareUrl )
+          Uri.EscapeDataString( ShareUrl )
         ) );
       }
       catch ( Exception e )
@@ -138,7 +138,7 @@ namespace IxdaVan.ViewModel
       {
         Process.Start( string.Format(
           "https://www.facebook.com/sharer/sharer.php?u={0}",
-          Uri.EscapeUriString( ShareUrl )
+          Uri.EscapeDataString( ShareUrl )
         ) );
       }
       catch ( Exception e )
