@@ -21,6 +21,7 @@ namespace IxdaVan.Controls
         private WindowState _windowState;
         private Window _parentWindow;
         private DispatcherTimer _playButtonTimer;
+        private CommandBinding _exitFullScreenBinding;
 
         public static readonly DependencyProperty SourceProperty =
             DependencyProperty.Register("Source", typeof(Uri), typeof(MediaPlayer), new PropertyMetadata(null, SourcePropertyChangedCallback));
@@ -361,10 +362,10 @@ namespace IxdaVan.Controls
                 Grid.SetRow(PlayerControlGrid, 0);
                 PlayerControlGrid.Visibility = Visibility.Collapsed;
 
-                // Escape leaves full screen through ExitFullScreen.
+                // Escape leaves full screen through ExitFullScreen; leaving removes this binding.
                 var command = new RoutedCommand();
                 command.InputGestures.Add(new KeyGesture(Key.Escape, ModifierKeys.None));
-                ParentWindow.CommandBindings.Add(new CommandBinding(command, ExitFullScreen));
+                ParentWindow.CommandBindings.Add(_exitFullScreenBinding = new CommandBinding(command, ExitFullScreen));
                 // Clearing the cache makes the next ParentWindow access walk up again from
                 // MediaElement's new place.
                 _parentWindow = null;
@@ -373,6 +374,7 @@ namespace IxdaVan.Controls
             {
                 ParentWindow.WindowStyle = WindowStyle.SingleBorderWindow;
                 ParentWindow.WindowState = _windowState;
+                ParentWindow.CommandBindings.Remove(_exitFullScreenBinding);
                 // Remembered here and restored in MediaElement_MediaOpened.
                 _seekPos = (TimeSpan?)MediaElement.Position;
                 ParentWindow.Content = MainContent;
