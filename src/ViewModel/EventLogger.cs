@@ -57,7 +57,7 @@ namespace IxdaVan.ViewModel
                 ResourceId = resource.ResourceId,
                 Segment = segment,
                 UserId = resource.Product.User.Id,
-                MediaLength = resource.Duration.Value,
+                MediaLength = resource.Duration.GetValueOrDefault(),
                 OccurredAt = EventLogger.ToUnixTime(now)
             };
 
