@@ -390,7 +390,8 @@ namespace IxdaVan.Controls
                 _parentWindow = null;
                 _isFullScreen = false;
 
-                // A Source that changed in full screen plays from its own Position, not the old seek.
+                // A Source that changed in full screen is applied now, from its own Position rather
+                // than the seek remembered for the old file.
                 if (MediaElement.Source != Source)
                 {
                     _seekPos = null;
