@@ -31,8 +31,8 @@ namespace SolvoMex.Tests
         /// </summary>
         public ServiceTests()
         {
-            if (Directory.Exists(SolvoMexService.UserDatePath))
-                Directory.Delete(SolvoMexService.UserDatePath, true);
+            if (Directory.Exists(SolvoMexService.UserDataPath))
+                Directory.Delete(SolvoMexService.UserDataPath, true);
             Directory.CreateDirectory(SolvoMexService.DownloadPath);
             Assert.True(Service.LoadConfig(null));
             Service.UserLibrariesLoadFromFile();
@@ -251,8 +251,8 @@ namespace SolvoMex.Tests
 
             EventLogger.Singleton.SendData();
 
-            Assert.Empty(Directory.GetFiles(SolvoMexService.UserDatePath, "*.logs.xml"));
-            var left = Directory.GetFiles(SolvoMexService.UserDatePath, "*.to_send");
+            Assert.Empty(Directory.GetFiles(SolvoMexService.UserDataPath, "*.logs.xml"));
+            var left = Directory.GetFiles(SolvoMexService.UserDataPath, "*.to_send");
             Assert.StartsWith("202.", Path.GetFileName(left.Single()));
             var sent = JObject.Parse(File.ReadAllLines(Environment.GetEnvironmentVariable("STUB_EVENTS")).Last());
             Assert.Equal(AnnEmail, (string)sent["email"]);
@@ -262,10 +262,10 @@ namespace SolvoMex.Tests
             // A later log of the refused account is kept beside the one still waiting.
             WriteLog(202, 6002);
             EventLogger.Singleton.SendData();
-            Assert.Equal(2, Directory.GetFiles(SolvoMexService.UserDatePath, "202.*.to_send").Length);
+            Assert.Equal(2, Directory.GetFiles(SolvoMexService.UserDataPath, "202.*.to_send").Length);
 
             // A log that can't be read counts as empty, so an event can still be added to it.
-            File.WriteAllText(Path.Combine(SolvoMexService.UserDatePath, "101.logs.xml"), "<EventLog><events>");
+            File.WriteAllText(Path.Combine(SolvoMexService.UserDataPath, "101.logs.xml"), "<EventLog><events>");
             Assert.Empty(EventLogger.Singleton.LoadFromFile(101).events);
         }
 
@@ -276,7 +276,7 @@ namespace SolvoMex.Tests
         {
             var log = new EventLog();
             log.events.Add(new Event { Type = "view_segment", AccountId = accountId, ResourceId = resourceId, Segment = new Segment { Start = 3, End = 9 } });
-            using (var fs = new FileStream(Path.Combine(SolvoMexService.UserDatePath, accountId + ".logs.xml"), FileMode.Create))
+            using (var fs = new FileStream(Path.Combine(SolvoMexService.UserDataPath, accountId + ".logs.xml"), FileMode.Create))
                 new XmlSerializer(typeof(EventLog)).Serialize(fs, log);
         }
     }

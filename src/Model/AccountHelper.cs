@@ -6,13 +6,13 @@ using Newtonsoft.Json;
 namespace IxdaVan.Model
 {
     /// <summary>
-    /// The accounts stored on this computer: their login credentials, as JSON in UserDatePath.
+    /// The accounts stored on this computer: their login credentials, as JSON in UserDataPath.
     /// </summary>
     public static class AccountHelper
     {
         private static string CredentialsFile
         {
-            get { return Path.Combine(SolvoMexService.UserDatePath, "accounts.json"); }
+            get { return Path.Combine(SolvoMexService.UserDataPath, "accounts.json"); }
         }
 
         public static List<UserCredential> GetLoginCredentials()

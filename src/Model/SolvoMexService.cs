@@ -17,8 +17,8 @@ namespace IxdaVan.Model
     /// </summary>
     public class SolvoMexService
     {
-        public static readonly string UserDatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolvoMex");
-        public static readonly string DownloadPath = Path.Combine(UserDatePath, "Downloads");
+        public static readonly string UserDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolvoMex");
+        public static readonly string DownloadPath = Path.Combine(UserDataPath, "Downloads");
 
         private static readonly SolvoMexService instance = new SolvoMexService();
 
@@ -155,7 +155,7 @@ namespace IxdaVan.Model
 
         private static string LibrariesFile
         {
-            get { return Path.Combine(UserDatePath, "libraries.json"); }
+            get { return Path.Combine(UserDataPath, "libraries.json"); }
         }
 
         public void UserLibrariesLoadFromFile()

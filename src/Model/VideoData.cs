@@ -95,7 +95,7 @@ namespace IxdaVan.Model
                 }
             }
 
-            string tmpPath = Path.Combine(SolvoMexService.UserDatePath, string.Format("tmp_{0}.mp3", Guid.NewGuid()));
+            string tmpPath = Path.Combine(SolvoMexService.UserDataPath, string.Format("tmp_{0}.mp3", Guid.NewGuid()));
             using (FileStream fs = new FileStream(VideoUrl, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (FileStream wfs = new FileStream(tmpPath, FileMode.Create))

@@ -40,7 +40,7 @@ namespace IxdaVan.ViewModel
 
         private string GetFileName(int AccountId)
         {
-            return Path.Combine(SolvoMexService.UserDatePath, AccountId + ".logs.xml");
+            return Path.Combine(SolvoMexService.UserDataPath, AccountId + ".logs.xml");
         }
 
         public void Log(Resource resource, string type, Segment segment = null)
@@ -95,21 +95,21 @@ namespace IxdaVan.ViewModel
         {
             try
             {
-                IEnumerable<string> files = Directory.EnumerateFiles(SolvoMexService.UserDatePath, "*.logs.xml");
+                IEnumerable<string> files = Directory.EnumerateFiles(SolvoMexService.UserDataPath, "*.logs.xml");
                 foreach (string file in files)
                 {
-                    string fileName = file.Substring(SolvoMexService.UserDatePath.Length + 1);
-                    string tempFile = Path.Combine(SolvoMexService.UserDatePath, "tmp." + fileName + "." + ToUnixTime(DateTime.Now)); 
+                    string fileName = file.Substring(SolvoMexService.UserDataPath.Length + 1);
+                    string tempFile = Path.Combine(SolvoMexService.UserDataPath, "tmp." + fileName + "." + ToUnixTime(DateTime.Now)); 
                     File.Move(file, tempFile);
-                    string fileToSend = Path.Combine(SolvoMexService.UserDatePath, fileName + String.Format(".{0:yyyyMMddHHmmssfffffff}.to_send", DateTime.Now));
+                    string fileToSend = Path.Combine(SolvoMexService.UserDataPath, fileName + String.Format(".{0:yyyyMMddHHmmssfffffff}.to_send", DateTime.Now));
                     File.WriteAllText(fileToSend, File.ReadAllText(tempFile));
                     File.Delete(tempFile);
                 }
 
-                files = Directory.EnumerateFiles(SolvoMexService.UserDatePath, "*.to_send");
+                files = Directory.EnumerateFiles(SolvoMexService.UserDataPath, "*.to_send");
                 foreach (string file in files)
                 {                    
-                    String fileName = file.Substring(SolvoMexService.UserDatePath.Length + 1);
+                    String fileName = file.Substring(SolvoMexService.UserDataPath.Length + 1);
                     int accountId = Convert.ToInt32(fileName.Split('.')[0]);
                     UserCredential UC = AccountHelper.getLoginCredential(accountId);
                     // A deleted account's log stays unsent and does not stop the others.
@@ -142,7 +142,7 @@ namespace IxdaVan.ViewModel
             XmlSerializer serializer = new XmlSerializer(typeof(EventLog));
             try
             {
-                using (FileStream fs = new FileStream(Path.Combine(SolvoMexService.UserDatePath, GetFileName(accountId)), FileMode.Create))
+                using (FileStream fs = new FileStream(Path.Combine(SolvoMexService.UserDataPath, GetFileName(accountId)), FileMode.Create))
                 {
                     serializer.Serialize(fs, eventLog);
                     fs.Flush();
@@ -157,7 +157,7 @@ namespace IxdaVan.ViewModel
         
         public EventLog LoadFromFile(int accountId, string filePath = null)
         {
-            filePath = filePath ?? Path.Combine(SolvoMexService.UserDatePath, GetFileName(accountId)); ;
+            filePath = filePath ?? Path.Combine(SolvoMexService.UserDataPath, GetFileName(accountId)); ;
 
             try
             {

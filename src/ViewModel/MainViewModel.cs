@@ -423,9 +423,9 @@ namespace IxdaVan.ViewModel
 			{
 				Directory.CreateDirectory(SolvoMexService.DownloadPath);
 			}
-            if (!Directory.Exists(SolvoMexService.UserDatePath))
+            if (!Directory.Exists(SolvoMexService.UserDataPath))
             {
-                Directory.CreateDirectory(SolvoMexService.UserDatePath);
+                Directory.CreateDirectory(SolvoMexService.UserDataPath);
             }
 
 			try
