@@ -36,7 +36,7 @@ namespace IxdaVan.ViewModel
 		private ResourceViewModel _selectedResource;
 		private bool _isShowPlayer;
 		private string _showPlayerButtonText;
-		private GridLength _gridWith;
+		private GridLength _gridWidth;
 		private AccountViewModel _selectedAccount;
 
 		private SolidColorBrush _primaryColor;
@@ -162,7 +162,7 @@ namespace IxdaVan.ViewModel
             {
                 _isShowPlayer = value;
                 // Star weights for the bound grid length: 1* when shown, 99* when hidden.
-                GridWith = value ? new GridLength(1, GridUnitType.Star) : new GridLength(99, GridUnitType.Star);
+                GridWidth = value ? new GridLength(1, GridUnitType.Star) : new GridLength(99, GridUnitType.Star);
                 ShowPlayerButtonText = value ? "HIDE PLAYER >" : "< SHOW PLAYER";
                 OnPropertyChanged("IsShowPlayer");
             }
@@ -179,13 +179,13 @@ namespace IxdaVan.ViewModel
             }
 
         }
-        public GridLength GridWith
+        public GridLength GridWidth
         {
-            get { return _gridWith; }
+            get { return _gridWidth; }
             set
             {
-                _gridWith = value;
-                OnPropertyChanged("GridWith");
+                _gridWidth = value;
+                OnPropertyChanged("GridWidth");
 
             }
         }
