@@ -9,9 +9,9 @@ namespace IxdaVan.View
         /// The callback ignores null, so both buttons keep their declared visibility until true or
         /// false is set.
         /// </summary>
-        public static readonly DependencyProperty IsDowmloadListProperty = DependencyProperty.Register("IsDowmloadList", typeof(bool?), typeof(ResourceListView), new PropertyMetadata(null, new PropertyChangedCallback(IsDowmloadListPropertyChangedCallback)));
+        public static readonly DependencyProperty IsDownloadListProperty = DependencyProperty.Register("IsDownloadList", typeof(bool?), typeof(ResourceListView), new PropertyMetadata(null, new PropertyChangedCallback(IsDownloadListPropertyChangedCallback)));
 
-        private static void IsDowmloadListPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
+        private static void IsDownloadListPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
             ResourceListView view = (ResourceListView)dependencyObject;
             if (dependencyPropertyChangedEventArgs.NewValue == null)
@@ -31,14 +31,14 @@ namespace IxdaVan.View
                 // True shows only the delete-download button and false only the delete-favourite
                 // button. Hidden keeps their layout space, so the row does not shift.
                 view.DeleteDownloadButton.Visibility = (bool)dependencyPropertyChangedEventArgs.NewValue ? Visibility.Visible : Visibility.Hidden;
-                view.DeleteFawButton.Visibility = !(bool)dependencyPropertyChangedEventArgs.NewValue ? Visibility.Visible : Visibility.Hidden;
+                view.DeleteFavoriteButton.Visibility = !(bool)dependencyPropertyChangedEventArgs.NewValue ? Visibility.Visible : Visibility.Hidden;
             }
         }
 
-        public bool? IsDowmloadList
+        public bool? IsDownloadList
         {
-            get { return (bool?)GetValue(IsDowmloadListProperty); }
-            set { SetValue(IsDowmloadListProperty, value); }
+            get { return (bool?)GetValue(IsDownloadListProperty); }
+            set { SetValue(IsDownloadListProperty, value); }
         }
 
         public ResourceListView()
