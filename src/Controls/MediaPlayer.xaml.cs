@@ -15,7 +15,7 @@ namespace IxdaVan.Controls
     {
         private bool _isFullScreen;
         private readonly DispatcherTimer _timer;
-        private bool _isDraging;
+        private bool _isDragging;
         private bool _isTimerChanged;
         private Object MainContent;
         private WindowState _windowState;
@@ -248,7 +248,7 @@ namespace IxdaVan.Controls
 
         private void ViewSlider_OnDragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e)
         {
-            _isDraging = true;
+            _isDragging = true;
         }
 
         /// <summary>
@@ -257,7 +257,7 @@ namespace IxdaVan.Controls
         /// </summary>
         private void ViewSlider_OnDragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
-            _isDraging = false;
+            _isDragging = false;
             // Order matters: close the stretch at the old position, seek, then open a new one.
             EndSegment = (int)MediaElement.Position.TotalSeconds;
             Position = MediaElement.Position = TimeSpan.FromSeconds(ViewSlider.Value);
@@ -268,7 +268,7 @@ namespace IxdaVan.Controls
         {
             // Only user clicks or keys reach here; timer updates and drags are filtered by the two
             // flags.
-            if (!_isDraging && !_isTimerChanged)
+            if (!_isDragging && !_isTimerChanged)
             {
                 EndSegment = (int)MediaElement.Position.TotalSeconds;
                 Position = MediaElement.Position = TimeSpan.FromSeconds(ViewSlider.Value);
@@ -279,7 +279,7 @@ namespace IxdaVan.Controls
         private void TimerOnTick(object sender, EventArgs eventArgs)
         {
             // Leaves the thumb alone while the user holds it.
-            if (!_isDraging)
+            if (!_isDragging)
             {
                 _isTimerChanged = true;
                 ViewSlider.Value = MediaElement.Position.TotalSeconds;

@@ -84,19 +84,19 @@ namespace IxdaVan.Model
             }
         }
 
-        public static string DecodeFile(string VideoUrl)
+        public static string DecodeFile(string filepath)
         {
-            string k = "";
-            using (FileStream fs = new FileStream(VideoUrl + ".k", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            string header = "";
+            using (FileStream fs = new FileStream(filepath + ".k", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (StreamReader sr = new StreamReader(fs))
                 {
-                    k = sr.ReadToEnd();
+                    header = sr.ReadToEnd();
                 }
             }
 
             string tmpPath = Path.Combine(SolvoMexService.UserDataPath, string.Format("tmp_{0}.mp3", Guid.NewGuid()));
-            using (FileStream fs = new FileStream(VideoUrl, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (FileStream wfs = new FileStream(tmpPath, FileMode.Create))
                 {
@@ -104,7 +104,7 @@ namespace IxdaVan.Model
                     // The copy still has the zeroed header. Rewinding and writing the saved bytes
                     // restores its start, and the downloaded file stays unchanged.
                     wfs.Seek(0, SeekOrigin.Begin);
-                    byte[] bytes = System.Convert.FromBase64String(k);
+                    byte[] bytes = System.Convert.FromBase64String(header);
                     wfs.Write(bytes, 0, bytes.Length);
                 }
             }

@@ -111,14 +111,14 @@ namespace IxdaVan.ViewModel
                 {                    
                     String fileName = file.Substring(SolvoMexService.UserDataPath.Length + 1);
                     int accountId = Convert.ToInt32(fileName.Split('.')[0]);
-                    UserCredential UC = AccountHelper.getLoginCredential(accountId);
+                    UserCredential credential = AccountHelper.getLoginCredential(accountId);
                     // A deleted account's log stays unsent and does not stop the others.
-                    if (UC == null)
+                    if (credential == null)
                         continue;
                     
                     EventLog eventLog = LoadFromFile(accountId, file);
                     
-                    if (SolvoMexService.Instance.SendEvents(UC.Email, UC.Password, JsonConvert.SerializeObject(eventLog,Formatting.Indented)))
+                    if (SolvoMexService.Instance.SendEvents(credential.Email, credential.Password, JsonConvert.SerializeObject(eventLog,Formatting.Indented)))
                     {
                         File.Delete(file);
                     }

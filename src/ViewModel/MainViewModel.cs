@@ -208,13 +208,13 @@ namespace IxdaVan.ViewModel
 
                 // Set before anything below reads service state.
                 SolvoMexService.Instance.CurrentAccount = value.UserCredential;
-				var userLibraty = UserLibraries.FirstOrDefault(u => u.User.AccountId == value.UserCredential.AccountId);
+				var userLibrary = UserLibraries.FirstOrDefault(u => u.User.AccountId == value.UserCredential.AccountId);
 				OnPropertyChanged("SelectedAccount");
 				// Products is built from this account's stored library, and is empty when it has no
 				// library or no products.
-				if (userLibraty != null && userLibraty.Products.Count > 0)
+				if (userLibrary != null && userLibrary.Products.Count > 0)
 				{
-					Products = new ObservableCollection<ProductViewModel>(userLibraty.Products.Select(p => new ProductViewModel(this, p, value.UserCredential)));
+					Products = new ObservableCollection<ProductViewModel>(userLibrary.Products.Select(p => new ProductViewModel(this, p, value.UserCredential)));
 				}
 				else
 				{
@@ -242,9 +242,9 @@ namespace IxdaVan.ViewModel
 		/// Loads the account's config and applies its colours. With no config, the current brushes
 		/// stay.
 		/// </summary>
-		private void ApplyColorSettings(string accontId)
+		private void ApplyColorSettings(string accountId)
 		{
-			SolvoMexService.Instance.LoadConfig(accontId);
+			SolvoMexService.Instance.LoadConfig(accountId);
 			if (SolvoMexService.Instance.AppConfig == null)
 			{
 				return;
