@@ -210,7 +210,7 @@ namespace IxdaVan.Controls
             _isTimerChanged = true;
             ViewSlider.Value = 0;
             _isTimerChanged = false;
-            Position = MediaElement.Position = new TimeSpan(0);
+            Position = MediaElement.Position = TimeSpan.Zero;
             MediaElement.Pause();
             IsPlay = false;
 
@@ -376,7 +376,7 @@ namespace IxdaVan.Controls
                 ParentWindow.WindowState = _windowState;
                 ParentWindow.CommandBindings.Remove(_exitFullScreenBinding);
                 // Remembered here and restored in MediaElement_MediaOpened.
-                _seekPos = (TimeSpan?)MediaElement.Position;
+                _seekPos = MediaElement.Position;
                 ParentWindow.Content = MainContent;
 
                 // The panel goes back into the control with its controls below the video again.

@@ -221,12 +221,10 @@ namespace IxdaVan.ViewModel
 					Products = new ObservableCollection<ProductViewModel>();
 				}
 
-				ObservableCollection<ResourceViewModel> tempList = null;
-
                 SearchResult = null;
                 // The value is ignored. These setters only raise change notification, and the
                 // getters rebuild from Products.
-                Downloads = Favorites = tempList;
+                Downloads = Favorites = null;
                 // Assigned to the field to skip the setter, so no position is saved and the player
                 // is not forced open.
                 _selectedResource = null;
