@@ -48,7 +48,7 @@ namespace IxdaVan.ViewModel
             
             DateTime now = DateTime.Now;
 
-            IxdaVan.Model.Event evt = new IxdaVan.Model.Event
+            Event evt = new Event
             {
                 Type = type,
                 AccountId = resource.Product.AccountId,
@@ -72,7 +72,6 @@ namespace IxdaVan.ViewModel
             {
                 if (macAddress == String.Empty)
                 {
-                    IPInterfaceProperties properties = adapter.GetIPProperties();
                     macAddress = adapter.GetPhysicalAddress().ToString();
                 }
             }
@@ -125,24 +124,24 @@ namespace IxdaVan.ViewModel
                     
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
 
-        private void AddEvent(IxdaVan.Model.Event ev)
+        private void AddEvent(Event ev)
         {
             EventLog log = this.LoadFromFile(ev.AccountId);
             log.events.Add(ev);
             this.SaveToFile(log,ev.AccountId);
         }
 
-        public void SaveToFile(IxdaVan.Model.EventLog eventLog, int accountId)
+        public void SaveToFile(EventLog eventLog, int accountId)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(EventLog));
             try
             {
-                using (FileStream fs = new FileStream(Path.Combine(SolvoMexService.UserDataPath, GetFileName(accountId)), FileMode.Create))
+                using (FileStream fs = new FileStream(GetFileName(accountId), FileMode.Create))
                 {
                     serializer.Serialize(fs, eventLog);
                     fs.Flush();
@@ -157,28 +156,28 @@ namespace IxdaVan.ViewModel
         
         public EventLog LoadFromFile(int accountId, string filePath = null)
         {
-            filePath = filePath ?? Path.Combine(SolvoMexService.UserDataPath, GetFileName(accountId)); ;
+            filePath = filePath ?? GetFileName(accountId);
 
             try
             {
                 if (!File.Exists(filePath))
                 {
-                    return new IxdaVan.Model.EventLog();
+                    return new EventLog();
                 }
 
-                IxdaVan.Model.EventLog eventLog;
+                EventLog eventLog;
                 XmlSerializer serializer = new XmlSerializer(typeof(EventLog));
                 using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
-                    eventLog = (IxdaVan.Model.EventLog)serializer.Deserialize(fs);
+                    eventLog = (EventLog)serializer.Deserialize(fs);
                 }
 
                 return eventLog;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // A log that can't be read counts as empty, so the event being added is kept.
-                return new IxdaVan.Model.EventLog();
+                return new EventLog();
             }
         }
     }
